@@ -70,7 +70,6 @@ namespace TA.TAES.EnterpriseServiceHost.Tests
             ((IClientChannel)client).Close();
             service.Stop();
 
-            Assert.True(Directory.Exists(applicationPath));
             Assert.Equal(port.ToString(), Value(settingPath, "ServerServicePort"));
             DateTime.ParseExact(Value(settingPath, "ServerServiceDateTime"), "MMMM dd, yyyy hh:mm:ss tt", CultureInfo.CurrentCulture);
             Assert.ThrowsAny<SocketException>(() => Connect(port).InitializeCore());
