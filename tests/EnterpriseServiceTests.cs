@@ -103,13 +103,14 @@ namespace TA.TAES.EnterpriseServiceHost.Tests
             EnterpriseService service = new EnterpriseService();
             string documents = publicFolder + "/Documents";
             string serverSetting = documents + @"\Testing Anywhere Server\Setting.xml";
+            string repository = documents + @"\Testing Anywhere Files";
 
-            Assert.Equal(documents + @"\Testing Anywhere Files", service.GetApplicationPath());
-            Assert.Equal(documents + @"\Testing Anywhere Files", Value(serverSetting, "ApplicationPath"));
-            Assert.False(Directory.Exists(documents + @"\Testing Anywhere Files"));
+            Assert.Equal(repository, service.GetApplicationPath());
+            Assert.Equal(repository, Value(serverSetting, "ApplicationPath"));
+            Assert.False(Directory.Exists(repository));
 
             new CMSService().InitializeCore();
-            Assert.True(Directory.Exists(documents + @"\Testing Anywhere Files"));
+            Assert.True(Directory.Exists(repository));
 
             service.SetConfigSetting(serverSetting, new ConfigSection { Name = "ApplicationPath", Value = publicFolder });
             Assert.Equal(publicFolder, service.GetApplicationPath());
