@@ -156,6 +156,9 @@ namespace TA.TAES.EnterpriseServiceHost
             }
             catch
             {
+                ServiceHost.Close();
+                ServiceHost = null;
+                throw;
             }
         }
 
@@ -337,6 +340,7 @@ namespace TA.TAES.EnterpriseServiceHost
             try
             {
                 ConfigSettings configSettings = ReadFromXmlFile(path);
+                if (configSettings == null && File.Exists(path)) return false;
 
                 if ((configSettings == null))
                 {
@@ -381,7 +385,8 @@ namespace TA.TAES.EnterpriseServiceHost
 
                 if (System.IO.File.Exists(appFolderPath + @"\" + "Testing Anywhere Server" + @"\" + "Setting.xml"))
                 {
-                    appFolderPath = this.GetConfigSetting(appFolderPath + @"\" + "Testing Anywhere Server" + @"\" + "Setting.xml", constApplicationPathSetting);
+                    string applicationPath = this.GetConfigSetting(appFolderPath + @"\" + "Testing Anywhere Server" + @"\" + "Setting.xml", constApplicationPathSetting);
+                    appFolderPath = applicationPath != string.Empty ? applicationPath : appFolderPath + @"\" + PRODUCT_REPOSITORY_DIR;
                 }
                 else
                 {
