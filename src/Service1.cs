@@ -303,7 +303,7 @@ namespace TA.TAES.EnterpriseServiceHost
                 ConfigSection newConfigSection;
                 switch (configSectionName)
                 {
-                    case "ServerServicePort":
+                    case constServerPortSetting:
                         {
                             newConfigSection = new ConfigSection();
                             newConfigSection.Name = constServerPortSetting;
@@ -311,7 +311,7 @@ namespace TA.TAES.EnterpriseServiceHost
                             SetConfigSetting(path, newConfigSection);
                             return constServerPort;
                         }
-                    case "ServerServiceDateTime":
+                    case constServerDateTimeSetting:
                         {
                             string dateTimeformat = constDateTimeformat;
                             newConfigSection = new ConfigSection();
