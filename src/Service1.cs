@@ -151,8 +151,7 @@ namespace TA.TAES.EnterpriseServiceHost
             try
             {
                 //Initialize the core
-                CMSService initializeCMSCore = new CMSService();
-                initializeCMSCore.InitializeCore();
+                new CMSService().InitializeCore();
             }
             catch
             {
@@ -177,11 +176,9 @@ namespace TA.TAES.EnterpriseServiceHost
 
         private void SetServiceStartStopDateTime()
         {
-            string dateTimeformat = constDateTimeformat;
-
             ConfigSection newConfigSection = new ConfigSection();
             newConfigSection.Name = constServerDateTimeSetting;
-            newConfigSection.Value = DateTime.Now.ToString(dateTimeformat);
+            newConfigSection.Value = DateTime.Now.ToString(constDateTimeformat);
             SetConfigSetting(GetApplicationPath() + @"\" + "Setting.xml", newConfigSection);
         }
 
@@ -195,8 +192,6 @@ namespace TA.TAES.EnterpriseServiceHost
             TextReader reader = null;
             try
             {
-                ConfigSettings objs = new ConfigSettings();
-
                 if ((path == null))
                 {
                     return null;
@@ -212,9 +207,7 @@ namespace TA.TAES.EnterpriseServiceHost
 
                     reader = new StreamReader(path);
 
-                    objs = (ConfigSettings)deserializer.Deserialize(reader);
-
-                    return objs;
+                    return (ConfigSettings)deserializer.Deserialize(reader);
                 }
             }
             catch (Exception)
@@ -313,12 +306,11 @@ namespace TA.TAES.EnterpriseServiceHost
                         }
                     case constServerDateTimeSetting:
                         {
-                            string dateTimeformat = constDateTimeformat;
                             newConfigSection = new ConfigSection();
                             newConfigSection.Name = constServerDateTimeSetting;
-                            newConfigSection.Value = System.DateTime.Now.ToString(dateTimeformat);
+                            newConfigSection.Value = System.DateTime.Now.ToString(constDateTimeformat);
                             SetConfigSetting(path, newConfigSection);
-                            return System.DateTime.Now.ToString(dateTimeformat);
+                            return System.DateTime.Now.ToString(constDateTimeformat);
                         }
                 }
                 return string.Empty;
