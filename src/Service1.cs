@@ -223,10 +223,10 @@ namespace TA.TAES.EnterpriseServiceHost
         /// <summary>
         /// Writes the XML file.
         /// </summary>
-        /// <param name="objs">The object.</param>
+        /// <param name="configSettings">The config settings.</param>
         /// <param name="path">The path.</param>
         /// <returns>True of the write was successful; otherwise it returns False.</returns>
-        public static bool WriteXmlFile(ConfigSettings objs, string path)
+        public static bool WriteXmlFile(ConfigSettings configSettings, string path)
         {
             TextWriter writer = null;
             try
@@ -249,7 +249,7 @@ namespace TA.TAES.EnterpriseServiceHost
                     }
                     catch { }
 
-                    serializer.Serialize(writer, objs);
+                    serializer.Serialize(writer, configSettings);
                     return true;
                 }
             }
@@ -278,11 +278,11 @@ namespace TA.TAES.EnterpriseServiceHost
                 if (configSettings != null && configSettings.Sections != null &&
                     configSettings.Sections.Count > 0)
                 {
-                    foreach (ConfigSection configSecti in configSettings.Sections)
+                    foreach (ConfigSection section in configSettings.Sections)
                     {
-                        if (configSecti.Name.Trim().ToLower() == configSectionName.Trim().ToLower())
+                        if (section.Name.Trim().ToLower() == configSectionName.Trim().ToLower())
                         {
-                            configSection = configSecti;
+                            configSection = section;
                             break;
                         }
                     }
